@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using System.Reflection;
 using HP.SupportFramework.Common.Utilities;
-using HPSF;
 using System.Diagnostics;
 
 
@@ -25,6 +24,9 @@ namespace BRIVAZA
         public static string PCSerialNumber;
         public static string PCProductNumber;
         public static int exitCode = 0;
+        public static bool is403Error = false;
+        public static bool isSNfound = false;
+        public static bool IsWarrantyPaused = false;
         public static DateTimeFormatInfo normDate = new CultureInfo("en-US").DateTimeFormat;
         private static string systemFamily = null;
         private static object syncRoot = new object();
@@ -242,8 +244,9 @@ namespace BRIVAZA
         {
             try
             {
-                // The file name is appended to the system drive root, e.g. "C:\" plus the name.
-                using (FileStream stream = File.OpenRead(Path.GetPathRoot(Environment.SystemDirectory) + file))
+                // The file name is appended to the system drive root, e.g. "C:\" plus the name, or "/"
+                // under Mono, where SystemDirectory is empty.
+                using (FileStream stream = File.OpenRead(Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar) + file))
                 {
                     if (DebugLog.IsDebug)
                         DebugLog.LogDebugMessage("Found reset file", DebugLog.IndentType.None);
@@ -703,7 +706,7 @@ namespace BRIVAZA
             {
                 // A 64-bit OS is detected by the presence of the WOW64 notepad copy rather than by
                 // a process or OS API.
-                return File.Exists(Path.GetPathRoot(System.Environment.SystemDirectory) + "\\windows\\syswow64\\notepad.exe");
+                return File.Exists(Path.GetPathRoot(System.Environment.SystemDirectory + Path.DirectorySeparatorChar) + "\\windows\\syswow64\\notepad.exe");
             }
         }
 
@@ -818,6 +821,219 @@ namespace BRIVAZA
 
             return false;
         }
+        /// <summary>
+        /// Reads a value of the Warranty key; a missing value gives "".
+        /// </summary>
+        private static string getRegWarrantyValue(string name)
+        {
+            string value = readRegistryValueHKLM(getHPActiveSupportRegPath() + "\\HPSF\\Warranty", name);
+            return (value == null) ? "" : value;
+        }
+
+        public static void setRegBoD(string date)
+        {
+            writeHPSF_Registry("Born_On_Date", date);
+        }
+
+        public static void setRegWSD(string date, string sn)
+        {
+            writeHPSF_Registry("WSD", date, sn);
+        }
+
+        public static void setRegWarrantyEndDate(string date)
+        {
+            writeHPSF_Registry("WED", date);
+        }
+
+        public static void setRegLastCheck(string value)
+        {
+            writeHPSF_Registry("LastCheck", value);
+        }
+
+        public static void setRegLastCASLDate()
+        {
+            writeHPSF_Registry("LastCASLDate", getCurrentDate());
+        }
+
+        public static string getRegWBoD()
+        {
+            // Same placeholder rule as getRegBoD: missing or empty gives "00000000".
+            string wbod = getRegWarrantyValue("WBoD");
+            return (wbod == "") ? "00000000" : wbod;
+        }
+
+        public static string getRegInTimeMaintenance()
+        {
+            return getRegWarrantyValue("InTimeMaintenance");
+        }
+
+        public static string getRegWOBA()
+        {
+            return getRegWarrantyValue("WOBA");
+        }
+
+        public static void setRegWOBA(string value)
+        {
+            writeHPSF_Registry("WOBA", value);
+        }
+
+        public static string getRegState()
+        {
+            string state = getRegWarrantyValue("State");
+            return (state == "") ? "0" : state;
+        }
+
+        public static void setRunState()
+        {
+            writeHPSF_Registry("State", "1");
+        }
+
+        public static void setRegHPCAStatus(string status)
+        {
+            writeHPSF_Registry("HPCAStatus", status);
+        }
+
+        public static void setWarrantyInstallFlag()
+        {
+            writeHPSF_Registry("WarrantyInstalled", "1");
+        }
+
+        public static string getRegEOL()
+        {
+            return getRegWarrantyValue("EOL");
+        }
+
+        public static string getRegNCCheck()
+        {
+            return getRegWarrantyValue("NextCheck");
+        }
+
+        public static bool IsBoDRegistryMissing()
+        {
+            return getRegBoD() == "00000000";
+        }
+
+        public static bool IsColdBoot()
+        {
+            // No User_Check_Date has been written yet (InitializeRegistry seeds it empty).
+            return getRegWarrantyValue("User_Check_Date") == "";
+        }
+
+        public static bool shouldUseCalculation()
+        {
+            // "3" is the source HandleOSReply writes for a start date from the service.
+            return getRegWarrantyValue("WSD_Source") != "3";
+        }
+
+        public static bool shouldReset()
+        {
+            return WSD.resetFileExists();
+        }
+
+        public static string convertToString(DateTime date)
+        {
+            return date.ToString("yyyyMMdd", new CultureInfo("en-US"));
+        }
+
+        public static int getIndex(string text, string term)
+        {
+            return text.IndexOf(term);
+        }
+
+        public static string cleanUpProductNumber(string productNumber)
+        {
+            return productNumber.Trim().ToUpper();
+        }
+
+        public static string readWSD()
+        {
+            // The first line of HP_WSD.dat, trimmed; null when the file is missing.
+            if (!File.Exists(WSD.HP_WSD))
+                return null;
+            using (StreamReader reader = new StreamReader(WSD.HP_WSD))
+            {
+                string line = reader.ReadLine();
+                return (line == null) ? "" : line.Trim();
+            }
+        }
+
+        public static void writeInfo(string name, string value)
+        {
+            // Sets the line name=value in configitem.txt, the file WSD.readInfo reads, and adds it
+            // when no line has that name.
+            string file = WSD.mypath + "configitem.txt";
+            System.Collections.Generic.List<string> lines = new System.Collections.Generic.List<string>();
+            if (File.Exists(file))
+                lines.AddRange(File.ReadAllLines(file));
+            int index = lines.FindIndex(line => line.StartsWith(name + "="));
+            if (index < 0)
+                lines.Add(name + "=" + value);
+            else
+                lines[index] = name + "=" + value;
+            File.WriteAllLines(file, lines.ToArray());
+        }
+
+        public static string GetWarrantyInfo(WarrantyCategory category, string deviceSN, string source)
+        {
+            // configitem.txt keeps the BoD as its BornOnDate line; null when the file is missing.
+            return WSD.readInfo(category == WarrantyCategory.BOD ? "BornOnDate" : category.ToString());
+        }
+
+        public static int searchLog()
+        {
+            // Finds the HPCASL.dat record of WSD.serialNumber and WSD.productNumber, matched the way
+            // WSD.readLog matches them, and gives the line where the record matched, -1 for none.
+            isSNfound = false;
+            if (!File.Exists(WSD.HPCASLpath))
+                return -1;
+            string[] lines = File.ReadAllLines(WSD.HPCASLpath);
+            bool foundSN = false, foundPN = false;
+            for (int i = 0; i < lines.Length; i++)
+            {
+                if (lines[i].Contains("ps"))
+                {
+                    foundSN = false;
+                    foundPN = false;
+                }
+                if (lines[i].Contains("SerialNumber") && lines[i].Contains(WSD.serialNumber))
+                    foundSN = true;
+                if (lines[i].Contains("ProductNumber") && lines[i].Contains(WSD.productNumber))
+                    foundPN = true;
+                if (foundSN && foundPN)
+                {
+                    isSNfound = true;
+                    return i;
+                }
+            }
+            return -1;
+        }
+
+        public static string warrantyStatus()
+        {
+            // The rule of Program.writeLog: "2" no WED, "0" past it, "1" otherwise.
+            string wed = GetWarrantyDateString(WarrantyCategory.WED, null);
+            if (string.IsNullOrEmpty(wed))
+                return "2";
+            return (getDaysPastExpiration(wed) > 0) ? "0" : "1";
+        }
+
+        public static string GetESWarranty(string sn, string pn, string dateRange)
+        {
+            // dateRange is "yyyyMMdd - yyyyMMdd". The start date of the one reply is given when it
+            // falls in that range, "404" when outside or absent, "" when no reply came.
+            OSInteraction osInteraction = new OSInteraction(getUser());
+            System.Collections.Generic.List<OSInteraction.OSReply> replies = osInteraction.QueryOS(
+                new System.Collections.Generic.List<OSInteraction.ProductInfo> { new OSInteraction.ProductInfo(sn, pn, GetCountryBySN(sn)) });
+            is403Error = osInteraction.ErrorText.Contains(System.Net.WebExceptionStatus.ProtocolError.ToString());
+            if (replies.Count == 0)
+                return "";
+            string[] range = dateRange.Split(new string[] { " - " }, StringSplitOptions.None);
+            DateTime wsd = replies[0].WSD;
+            if (wsd == DateTime.MinValue || wsd < convertToDate(range[0]) || wsd > convertToDate(range[1]))
+                return "404";
+            return convertToString(wsd);
+        }
+
         #endregion Utilities
 
         internal static string GetCountryBySN(string deviceSN = null)

@@ -10,7 +10,7 @@ using HP.SupportFramework.Common.Utilities;
 
 namespace BRIVAZA
 {
-    class WSD
+    partial class WSD
     {
         private static string appdata = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
         private static string path = appdata + "\\MellaDor\\HP Support Framework\\Obligations\\";
@@ -79,6 +79,12 @@ namespace BRIVAZA
         public WSD(string serialNum, string productNum)
         {
             Utilities.isExternalSN = true;
+            testSN = serialNum;
+            // '#' is stripped from the product number before it is used as the test PN and also as
+            // the working product number. The product number queued below keeps it.
+            testPN = productNum.Replace("#", "");
+            productNumber = testPN;
+            serialNumber = serialNum;
             string countryCode = Utilities.GetCountryBySN(serialNum);
             if (Validation.IsValidSN(serialNum) && Validation.IsValidPN(productNum))
             {
@@ -125,6 +131,7 @@ namespace BRIVAZA
         public WSD(ArrayList testSNs)
         {
             Utilities.isExternalSN = true;
+            testSerialNumbers = testSNs;
             // More than ten test serials turns off the remote logging for the whole process.
             if (testSNs.Count > 10)
             {
@@ -385,6 +392,15 @@ namespace BRIVAZA
                     HP.SupportFramework.Common.Utilities.DebugLog.LogDebugMessage("Initialize: " + e.Message);
                 }
             }
+            if (DebugLog.IsDebug)
+            {
+                DebugLog.LogDebugMessage("Setting LastCASLDate from WSD.initialize()", DebugLog.IndentType.None);
+            }
+            if (DebugLog.IsDebug)
+            {
+                DebugLog.LogDebugMessage(lastCASLDate, DebugLog.IndentType.None);
+            }
+            Utilities.setRegLastCASLDate();
         }
 
         public void resetBODs()
@@ -416,7 +432,7 @@ namespace BRIVAZA
             }
         }
 
-        private bool resetFileExists()
+        internal static bool resetFileExists()
         {
             string resetCheckSum = BRIVAZA.Utilities.GetChecksum(@"warrantyResetTest.txt");
             if (resetCheckSum == "9B579C3C1560CF4437BDA329A29BCDCF57167D9D4C3F4DA2CC06B782DB6F163F")

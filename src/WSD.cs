@@ -20,117 +20,6 @@ namespace BRIVAZA
             HP_WSD = (mypath + "HP_WSD.dat");
         }
 
-        // default constructor
-        public WSD() { }
-
-        // Constructor to save test SNs
-        public WSD(ArrayList SNs)
-        {
-            testSerialNumbers = SNs;
-        }
-
-        // Constructor to save passed SN:PN set for test
-        public WSD(string serialnumber, string productnumber)
-        {
-            testSN = serialnumber;
-            // '#' is stripped from the product number before it is used as the test PN and also as
-            // the working product number.
-            productnumber = productnumber.Replace("#", "");
-            testPN = productnumber;
-            productNumber = productnumber;
-            serialNumber = serialnumber;
-        }
-
-        // main process for warranty
-        public void run()
-        {
-
-            // Steps run in order: the hpwc update short-circuit, then readInfoFiles to load the
-            // SN, PN and BoD, then the HPCASL.dat search, then calculate.
-            if (DebugLog.IsDebug)
-            {
-                DebugLog.LogDebugMessage("Running warranty process", DebugLog.IndentType.Increase);
-            }
-
-            // update SN/PN status if the app is update subcontract.
-            if (Utilities.user == "hpwc")
-            {
-                Utilities.updateSNStatus();
-                return;
-            }
-
-            // Set the internal variable nextLastCheck and read BoD information
-            readInfoFiles();
-
-
-            // readInfoFiles turns missing values into "", so in practice this check only stops a
-            // null that was left by a failed read.
-            if (serialNumber == null || productNumber == null)
-            {
-                if (DebugLog.IsDebug)
-                {
-                    DebugLog.LogDebugMessage("Serial Number or Product Number is empty, exiting", DebugLog.IndentType.None);
-                }
-                return;
-            }
-
-            // Calculate warranty status and creates a new HPCASL.dat record
-            if (searchLog() < 0)
-                calculate(true);
-            else // else read existing warranty status and HPCASL.dat record
-                calculate(false);
-
-
-            if (DebugLog.IsDebug)
-            {
-                DebugLog.LogDebugMessage("End warranty process", DebugLog.IndentType.Reset);
-            }
-
-        }
-
-        // Called by CASL
-        // Set the REG_LASTCASLDATE Registry
-        public void initialize()
-        {
-            if (DebugLog.IsDebug)
-            {
-                DebugLog.LogDebugMessage("Setting LastCASLDate from WSD.initialize()", DebugLog.IndentType.None);
-            }
-            if (DebugLog.IsDebug)
-            {
-                DebugLog.LogDebugMessage(lastCASLDate, DebugLog.IndentType.None);
-            }
-            Utilities.setRegLastCASLDate();
-        }
-
-        // do this if /r is entered from command line
-        public void reset()
-        {
-            try
-            {
-                // Nothing is changed unless validSettings passes. Any exception in this method is
-                // swallowed.
-                if (!Utilities.validSettings())
-                    return;
-
-
-                // The registry WSD and HPCASL.dat are cleared before a new run() starts on a
-                // background thread. Without this, the run could reuse the old record.
-                setRegWSD(Utilities.getRegBoD(), "");
-                lastCheck = "4";
-                resetHPCASL();
-
-                if (DebugLog.IsDebug)
-                {
-                    DebugLog.LogDebugMessage("Starting a new reader thread.", DebugLog.IndentType.Increase);
-                }
-
-                Thread myThread = new Thread(new ThreadStart(staticRun));
-                myThread.Start();
-            }
-            catch { }
-
-        }
         // interface for the reset thread
         public static void staticRun()
         {
@@ -215,11 +104,11 @@ namespace BRIVAZA
             // bornOnDate takes the registry-derived value.
             if (Utilities.shouldReset() && !Utilities.IsColdBoot())
             {
-                Utilities.setRegBoD(Utilities.getToday());
+                Utilities.setRegBoD(Utilities.getCurrentDate());
                 bornOnDate = boDfromReg;
                 if (DebugLog.IsDebug)
                 {
-                    DebugLog.LogDebugMessage("setRegBoD(Utilities.getToday())", DebugLog.IndentType.None);
+                    DebugLog.LogDebugMessage("setRegBoD(Utilities.getCurrentDate())", DebugLog.IndentType.None);
                 }
             }
 
@@ -312,7 +201,7 @@ namespace BRIVAZA
             warrantyStartDate = Utilities.convertToString(lastCheckDate);
             // Steps forward from the BoD one day at a time, never past today, looking for a start
             // date. This loop is skipped when the serial fails isValidSerialNumber.
-            while ((lastCheckDate <= DateTime.Today) && (Utilities.isValidSerialNumber(serialnum)))
+            while ((lastCheckDate <= DateTime.Today) && (Validation.IsValidSN(serialnum)))
             {
                  
                 string outString = "";
@@ -490,7 +379,7 @@ namespace BRIVAZA
 
             // If the loop stepped past today with a valid serial, the start date becomes today and
             // the WED is taken from GetWarrantyDateString.
-            if ((lastCheckDate > DateTime.Today) && (Utilities.isValidSerialNumber(serialnum))) // Start Date calculated is in the future, so set everthing to today
+            if ((lastCheckDate > DateTime.Today) && (Validation.IsValidSN(serialnum))) // Start Date calculated is in the future, so set everthing to today
             {
                 warrantyStartDate = Utilities.convertToString(Convert.ToDateTime(DateTime.Now.Date, new System.Globalization.CultureInfo("en-US")));
                 bornOnDate = Utilities.convertToString(lastCheckDate);
@@ -513,7 +402,7 @@ namespace BRIVAZA
 
             // If the serial is invalid or the check reached today, writeLog is called directly.
             // Otherwise registry values are saved first, subject to the day count rule.
-            if ((!Utilities.isValidSerialNumber(serialnum)) || lastCheckDate >= DateTime.Today)
+            if ((!Validation.IsValidSN(serialnum)) || lastCheckDate >= DateTime.Today)
             {
                 if (lastCheckDate == Convert.ToDateTime(DateTime.Today, new System.Globalization.CultureInfo("en-US")))
                     warrantyEndDate = Utilities.GetWarrantyDateString(WarrantyCategory.WED, null);
@@ -563,7 +452,7 @@ namespace BRIVAZA
 
             // Without an HPCASL.dat file, the start date comes from the registry and the end date
             // comes from GetWarrantyDateString.
-            string testS = readLog();
+            string testS = readLog("");
             if (testS == null)
             {
                 warrantyStartDate = Utilities.getRegWSD();
@@ -599,7 +488,7 @@ namespace BRIVAZA
             string foundSN = (string)DynamicInvoke.Invoke("BRIVAZA", "BRIVAZA.Util", "getConfigitem", new object[]{"SN:Subcontract"});
             // getConfigitem is called through reflection on this same assembly. A null result
             // would throw on ToLower.
-            if ((foundSN.ToLower() == "true") && Utilities.isValidSerialNumber(serialNumber))
+            if ((foundSN.ToLower() == "true") && Validation.IsValidSN(serialNumber))
             {
                 // The left side of the || is always true. In practice the only condition is a '#'
                 // after position 0, and the product number is cut at that '#'.
@@ -679,8 +568,8 @@ namespace BRIVAZA
                 // both in configitem.txt and in the registry.
                 if ((bod == "0") || (bod == "") || (bod == "00010101") || (bod == "00000000") || (bod == null))
                 {
-                    Utilities.writeInfo("BornOnDate", Utilities.getToday());
-                    Utilities.setRegBoD(Utilities.getToday());
+                    Utilities.writeInfo("BornOnDate", Utilities.getCurrentDate());
+                    Utilities.setRegBoD(Utilities.getCurrentDate());
                     bod = readInfo("BornOnDate");
                     if (DebugLog.IsDebug)
                     {
@@ -721,8 +610,8 @@ namespace BRIVAZA
                 }
                 if (bornOnDate == "" || bornOnDate == "00010101" || bornOnDate == "00000000" || bornOnDate == null)
                 {
-                    Utilities.writeInfo("BornOnDate", Utilities.getToday());
-                    Utilities.setRegBoD(Utilities.getToday());
+                    Utilities.writeInfo("BornOnDate", Utilities.getCurrentDate());
+                    Utilities.setRegBoD(Utilities.getCurrentDate());
                     bornOnDate = Utilities.getWin8BoD();
                 }
 
@@ -823,7 +712,7 @@ namespace BRIVAZA
             DateTime end = System.DateTime.Now.AddDays((double)(difference + Utilities.getDaysPastExpiration(publishedDate)));
 
             // An invalid serial always gets the fixed far-future end date.
-            if (!Utilities.isValidSerialNumber(serialNumber))
+            if (!Validation.IsValidSN(serialNumber))
                 warrantyEndDate = "20300101";
             else
                 warrantyEndDate = Utilities.convertToString(end);
@@ -997,16 +886,6 @@ namespace BRIVAZA
             return;
         }
 
-        // Reset the BoD values
-        public void resetBODs()
-        {
-            Utilities.setRegBoD("20250101");
-            Utilities.setRegWBoD("20250101");
-            Utilities.setWin8BoD("20160810");
-
-            return;
-        }
-
         // write entry to HPCASL.dat
         private String writeLog()
         {
@@ -1019,7 +898,7 @@ namespace BRIVAZA
             {
                 warrantyStartDate = Utilities.convertToString(Convert.ToDateTime(DateTime.Now.Date, new System.Globalization.CultureInfo("en-US")));
             }
-            if (!Utilities.isValidSerialNumber(serialNumber))
+            if (!Validation.IsValidSN(serialNumber))
             {
                 warrantyEndDate = "20300101";
             }
@@ -1105,16 +984,11 @@ namespace BRIVAZA
         public static string productNumber;  // product number read by BIOS
         public static string serialNumber; // serial number read by BIOS
         public static string publishedDate;
-        public static string warrantyStartDate;
-        public static string warrantyEndDate;
         public static string bornOnDate;  // birth date, same as serial number ship date
         public static string StarterKitCode;
         public static string nextCheck;
-        public static string lastCheck; // this is used by QS to track if remote server is responsive or not, and save 
-        // the status to refrain from making curl calls.
 
-        static string appdata;
-        static string mypath;
+        internal static string mypath;
         public static string HPCASLpath;
         public static string HP_WSD;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 
-using IXVEVO.SupportFramework.Common.Utilities;
+using HP.SupportFramework.Common.Utilities;
 
 namespace BRIVAZA
 {
