@@ -63,7 +63,9 @@ namespace BRIVAZA
                     return false;
                 }
                 string deviceName = string.Empty;
-                if (devicesKey.GetSubKeyNames().Contains(_sn))
+                // Key names compare without regard to case, as the registry does; Mono keeps
+                // them in lower case.
+                if (devicesKey.GetSubKeyNames().Contains(_sn, StringComparer.OrdinalIgnoreCase))
                 {
                     deviceName = _sn;
                 }

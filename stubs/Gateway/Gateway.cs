@@ -44,32 +44,41 @@ namespace Gateway
         }
 
         /// <summary>
-        /// Starts answering requests on a background thread.
+        /// Starts answering requests.
         /// </summary>
         public void Start()
         {
             listener.Start();
-            new Thread(() =>
-            {
-                while (listener.IsListening)
-                {
-                    try
-                    {
-                        Answer(listener.GetContext());
-                    }
-                    catch (HttpListenerException)
-                    {
-                    }
-                    catch (ObjectDisposedException)
-                    {
-                    }
-                }
-            }) { IsBackground = true }.Start();
+            listener.BeginGetContext(OnRequest, null);
         }
 
         public void Stop()
         {
             listener.Close();
+        }
+
+        private void OnRequest(IAsyncResult result)
+        {
+            HttpListenerContext context;
+            try
+            {
+                context = listener.EndGetContext(result);
+                listener.BeginGetContext(OnRequest, null);
+            }
+            catch (Exception)
+            {
+                return; // stopped
+            }
+            try
+            {
+                Answer(context);
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine(e);
+                context.Response.StatusCode = 500;
+                context.Response.Close();
+            }
         }
 
         private void Answer(HttpListenerContext context)

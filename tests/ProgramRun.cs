@@ -1,0 +1,131 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Xml.Linq;
+using Gateway;
+
+namespace BRIVAZA.Tests
+{
+    /// <summary>
+    /// A fresh folder for one try: registry, home and data files, the gateway stand-in started on
+    /// a free port, and BRIVAZA.exe run under mono as README starts it.
+    /// </summary>
+    public sealed class ProgramRun : IDisposable
+    {
+        public const string WarrantyKey = @"Software\Hewlett-Packard\HPActiveSupport\HPSF\Warranty";
+        public readonly string Folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "brivaza-" + Guid.NewGuid().ToString("N"));
+        public readonly string GatewayUrl;
+        private readonly GatewayServer gateway;
+
+        public ProgramRun(string entitlements = null, string wmi = "[MS_SystemInformation]\nSystemSKU=ABC12AA#ABA\n[Win32_BIOS]\nSerialNumber=5CD0000001\n")
+        {
+            Directory.CreateDirectory(Folder);
+            File.WriteAllText(Path("entitlements.txt"), entitlements ?? File.ReadAllText(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "entitlements.txt")));
+            File.WriteAllText(Path("wmi.txt"), wmi);
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            GatewayUrl = "http://127.0.0.1:" + port;
+            gateway = new GatewayServer(port, "test-key", Path("entitlements.txt"), Path("records.txt"));
+            gateway.Start();
+        }
+
+        public string Path(string name)
+        {
+            return System.IO.Path.Combine(Folder, name);
+        }
+
+        public string AppData(string relative)
+        {
+            return System.IO.Path.Combine(Folder, "home", ".local", "share", "MellaDor", "HP Support Framework", relative);
+        }
+
+        /// <summary>
+        /// Runs BRIVAZA.exe and gives its exit code.
+        /// </summary>
+        public int Run(params string[] args)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BRIVAZA.exe") + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+            {
+                UseShellExecute = false,
+                RedirectStandardError = true,
+                WorkingDirectory = Folder
+            };
+            start.EnvironmentVariables["HOME"] = Path("home");
+            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path("reg");
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            start.EnvironmentVariables["HPSF_GATEWAY_URL"] = GatewayUrl;
+            start.EnvironmentVariables["HPSF_GATEWAY_KEY"] = "test-key";
+            start.EnvironmentVariables["HPSF_DEBUG_LOG"] = Path("log.txt");
+            start.EnvironmentVariables["WMI_DATA_FILE"] = Path("wmi.txt");
+            using (Process process = Process.Start(start))
+            {
+                if (!process.WaitForExit(120000))
+                {
+                    process.Kill();
+                    throw new TimeoutException("BRIVAZA.exe " + string.Join(" ", args));
+                }
+                File.AppendAllText(Path("stderr.txt"), process.StandardError.ReadToEnd());
+                return process.ExitCode;
+            }
+        }
+
+        private string ValuesFile(string key)
+        {
+            return System.IO.Path.Combine(Path("reg"), "LocalMachine", key.ToLowerInvariant().Replace('\\', System.IO.Path.DirectorySeparatorChar), "values.xml");
+        }
+
+        /// <summary>
+        /// A string value in HKLM, null when missing.
+        /// </summary>
+        public string Value(string key, string name)
+        {
+            string file = ValuesFile(key);
+            if (!File.Exists(file))
+            {
+                return null;
+            }
+            XElement value = XElement.Load(file).Elements("value").FirstOrDefault(v => (string)v.Attribute("name") == name);
+            return value == null ? null : value.Value;
+        }
+
+        /// <summary>
+        /// Sets a string value in HKLM, as Mono keeps it.
+        /// </summary>
+        public void SetValue(string key, string name, string text)
+        {
+            string file = ValuesFile(key);
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file));
+            XElement values = File.Exists(file) ? XElement.Load(file) : new XElement("values");
+            values.Elements("value").Where(v => (string)v.Attribute("name") == name).Remove();
+            values.Add(new XElement("value", new XAttribute("name", name), new XAttribute("type", "string"), text));
+            values.Save(file);
+        }
+
+        public string[] Records()
+        {
+            return File.Exists(Path("records.txt")) ? File.ReadAllLines(Path("records.txt")) : new string[0];
+        }
+
+        public string Log()
+        {
+            return File.Exists(Path("log.txt")) ? File.ReadAllText(Path("log.txt")) : "";
+        }
+
+        public void Dispose()
+        {
+            gateway.Stop();
+            try
+            {
+                Directory.Delete(Folder, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+    }
+}
