@@ -94,15 +94,16 @@ namespace BRIVAZA.Tests
         }
 
         /// <summary>
-        /// Sets a string value in HKLM, as Mono keeps it.
+        /// Sets a string or binary value in HKLM, as Mono keeps it.
         /// </summary>
-        public void SetValue(string key, string name, string text)
+        public void SetValue(string key, string name, object data)
         {
             string file = ValuesFile(key);
             Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file));
             XElement values = File.Exists(file) ? XElement.Load(file) : new XElement("values");
             values.Elements("value").Where(v => (string)v.Attribute("name") == name).Remove();
-            values.Add(new XElement("value", new XAttribute("name", name), new XAttribute("type", "string"), text));
+            byte[] bytes = data as byte[];
+            values.Add(new XElement("value", new XAttribute("name", name), new XAttribute("type", bytes == null ? "string" : "bytearray"), bytes == null ? data : Convert.ToBase64String(bytes)));
             values.Save(file);
         }
 
