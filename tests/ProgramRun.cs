@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Xml.Linq;
 using Gateway;
+using Xunit;
 
 namespace BRIVAZA.Tests
 {
@@ -49,11 +50,28 @@ namespace BRIVAZA.Tests
         /// </summary>
         public int Run(params string[] args)
         {
-            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BRIVAZA.exe") + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+            string output;
+            return Start("mono", "BRIVAZA.exe " + string.Join(" ", args.Select(a => "\"" + a + "\"")), out output);
+        }
+
+        /// <summary>
+        /// Runs C# statements in another program that loads BRIVAZA.exe, and gives what they
+        /// printed.
+        /// </summary>
+        public string Call(string statements)
+        {
+            string output;
+            Assert.Equal(0, Start("csharp", "-r:System.Management.dll -r:BRIVAZA.exe -e '" + statements + "'", out output));
+            return output.Trim();
+        }
+
+        private int Start(string program, string arguments, out string output)
+        {
+            ProcessStartInfo start = new ProcessStartInfo(program, arguments)
             {
                 UseShellExecute = false,
-                RedirectStandardError = true,
-                WorkingDirectory = Folder
+                RedirectStandardOutput = true,
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory
             };
             start.EnvironmentVariables["HOME"] = Path("home");
             start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path("reg");
@@ -64,12 +82,12 @@ namespace BRIVAZA.Tests
             start.EnvironmentVariables["WMI_DATA_FILE"] = Path("wmi.txt");
             using (Process process = Process.Start(start))
             {
+                output = process.StandardOutput.ReadToEnd();
                 if (!process.WaitForExit(120000))
                 {
                     process.Kill();
-                    throw new TimeoutException("BRIVAZA.exe " + string.Join(" ", args));
+                    throw new TimeoutException(program + " " + arguments);
                 }
-                File.AppendAllText(Path("stderr.txt"), process.StandardError.ReadToEnd());
                 return process.ExitCode;
             }
         }
