@@ -705,7 +705,8 @@ namespace BRIVAZA
             get
             {
                 // A 64-bit OS is detected by the presence of the WOW64 notepad copy rather than by
-                // a process or OS API.
+                // a process or OS API. The separator keeps the root "/" under Mono, where
+                // SystemDirectory is empty.
                 return File.Exists(Path.GetPathRoot(System.Environment.SystemDirectory + Path.DirectorySeparatorChar) + "\\windows\\syswow64\\notepad.exe");
             }
         }
