@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Globalization;
 using System.Management;
@@ -963,7 +964,7 @@ namespace BRIVAZA
             // Sets the line name=value in configitem.txt, the file WSD.readInfo reads, and adds it
             // when no line has that name.
             string file = WSD.mypath + "configitem.txt";
-            System.Collections.Generic.List<string> lines = new System.Collections.Generic.List<string>();
+            List<string> lines = new List<string>();
             if (File.Exists(file))
                 lines.AddRange(File.ReadAllLines(file));
             int index = lines.FindIndex(line => line.StartsWith(name + "="));
@@ -1023,8 +1024,8 @@ namespace BRIVAZA
             // dateRange is "yyyyMMdd - yyyyMMdd". The start date of the one reply is given when it
             // falls in that range, "404" when outside or absent, "" when no reply came.
             OSInteraction osInteraction = new OSInteraction(getUser());
-            System.Collections.Generic.List<OSInteraction.OSReply> replies = osInteraction.QueryOS(
-                new System.Collections.Generic.List<OSInteraction.ProductInfo> { new OSInteraction.ProductInfo(sn, pn, GetCountryBySN(sn)) });
+            List<OSInteraction.OSReply> replies = osInteraction.QueryOS(
+                new List<OSInteraction.ProductInfo> { new OSInteraction.ProductInfo(sn, pn, GetCountryBySN(sn)) });
             is403Error = osInteraction.ErrorText.Contains(System.Net.WebExceptionStatus.ProtocolError.ToString());
             if (replies.Count == 0)
                 return "";

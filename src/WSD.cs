@@ -200,7 +200,7 @@ namespace BRIVAZA
             DateTime lastCheckDate = Utilities.convertToDate(bornOnDate);
             warrantyStartDate = Utilities.convertToString(lastCheckDate);
             // Steps forward from the BoD one day at a time, never past today, looking for a start
-            // date. This loop is skipped when the serial fails isValidSerialNumber.
+            // date. This loop is skipped when the serial fails Validation.IsValidSN.
             while ((lastCheckDate <= DateTime.Today) && (Validation.IsValidSN(serialnum)))
             {
                  
