@@ -8,6 +8,10 @@ using System.Xml.Linq;
 using Gateway;
 using Xunit;
 
+// One test at a time: tests that block on a child process would otherwise hold the thread pool
+// that the in-process gateway answers on, and its requests would wait for a time-out.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace BRIVAZA.Tests
 {
     /// <summary>
