@@ -97,6 +97,30 @@ namespace BRIVAZA.Tests
         }
 
         [Theory]
+        [InlineData("DE", null, "DE")]
+        [InlineData(null, "FR", "FR")]
+        [InlineData(null, null, "US")]
+        public void QueryCarriesTheFrameworkCountry(string setting, string registry, string expected)
+        {
+            using (ProgramRun run = new ProgramRun(Data))
+            {
+                run.SetValue(ProgramRun.WarrantyKey, "Optin", "1");
+                if (setting != null)
+                {
+                    run.Settings["HPSF_COUNTRY"] = setting;
+                }
+                if (registry != null)
+                {
+                    run.SetValue(@"Software\Hewlett-Packard\HPActiveSupport\HPSF", "Country", registry);
+                }
+                Assert.Equal(0, run.Run("/s", "5CD1111111:DEF56CC"));
+
+                Assert.Contains("\"Products\":[{\"SerialNumber\":\"5CD1111111\",\"ProductNumber\":\"DEF56CC\",\"CountryCode\":\"" + expected + "\"}]", run.Log());
+                Assert.DoesNotContain("Could not load type", run.Log());
+            }
+        }
+
+        [Theory]
         [InlineData("DEF56CC", "5CD1111111ABC", "true")]
         [InlineData("GHI78DD", "5CD1111111", "false")]
         public void ShortSerialIsPairedWithItsFullSerial(string fullProduct, string chosen, string useFullSerial)

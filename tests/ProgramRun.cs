@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -24,6 +25,11 @@ namespace BRIVAZA.Tests
         public readonly string Folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "brivaza-" + Guid.NewGuid().ToString("N"));
         public readonly string GatewayUrl;
         private readonly GatewayServer gateway;
+
+        /// <summary>
+        /// Environment variables for the program, set over the defaults.
+        /// </summary>
+        public readonly Dictionary<string, string> Settings = new Dictionary<string, string>();
 
         public ProgramRun(string entitlements = null, string wmi = "[MS_SystemInformation]\nSystemSKU=ABC12AA#ABA\n[Win32_BIOS]\nSerialNumber=5CD0000001\n")
         {
@@ -65,7 +71,7 @@ namespace BRIVAZA.Tests
         public string Call(string statements)
         {
             string output;
-            Assert.Equal(0, Start("csharp", "-r:System.Management.dll -r:BRIVAZA.exe -e '" + statements + "'", out output));
+            Assert.Equal(0, Start("csharp", "-r:./System.Management.dll -r:BRIVAZA.exe -e '" + statements + "'", out output));
             return output.Trim();
         }
 
@@ -84,6 +90,10 @@ namespace BRIVAZA.Tests
             start.EnvironmentVariables["HPSF_GATEWAY_KEY"] = "test-key";
             start.EnvironmentVariables["HPSF_DEBUG_LOG"] = Path("log.txt");
             start.EnvironmentVariables["WMI_DATA_FILE"] = Path("wmi.txt");
+            foreach (KeyValuePair<string, string> setting in Settings)
+            {
+                start.EnvironmentVariables[setting.Key] = setting.Value;
+            }
             using (Process process = Process.Start(start))
             {
                 output = process.StandardOutput.ReadToEnd();

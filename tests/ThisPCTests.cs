@@ -51,6 +51,18 @@ namespace BRIVAZA.Tests
             }
         }
 
+        [Fact]
+        public void RefusedQueryWithNetworkUpIsLastCheckOne()
+        {
+            using (ProgramRun run = new ProgramRun(Data))
+            {
+                run.SetValue(ProgramRun.WarrantyKey, "Optin", "1");
+                run.Settings["HPSF_GATEWAY_KEY"] = "wrong-key";
+                Assert.Equal(0, run.Run());
+                Assert.Contains("name=\"LastCheck\" value=\"1\"", File.ReadAllText(run.AppData(@"Warranty/warLog.xml")));
+            }
+        }
+
         [Theory]
         [InlineData("20220301", 2021, "20210615")]
         [InlineData("20200301", 2021, "20200301")]
