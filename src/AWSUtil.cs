@@ -42,7 +42,7 @@ namespace BRIVAZA
         /// <summary>
         /// The signed headers.
         /// </summary>
-        private const string SignedHeaders = "content-type;host;x-amz-date;x-api-key";
+        private const string SignedHeaders = "content-length;content-type;host;x-amz-date;x-api-key";
 
         /// <summary>
         /// The content length
@@ -102,10 +102,8 @@ namespace BRIVAZA
                     DebugLog.LogDebugMessage("[Info]In WebPost, the request data=" + requestData);
                 }
 
-                // This is the UTF-16 character count, not the byte count; for non-ASCII JSON it
-                // differs from the UTF-8 length sent as Content-Length. For example "é" gives 1
-                // here but 2 bytes on the wire.
-                ContentLength = requestData.Length.ToString();
+                // The UTF-8 byte count, the same number that is sent as Content-Length.
+                ContentLength = Encoding.UTF8.GetByteCount(requestData).ToString();
                 // Returns the default host and the API key together; the key is kept in a static
                 // field because Sign reads it again later.
                 var hostAndApiKey = (KeyValuePair<String, SecureString>)DynamicInvoke
@@ -114,6 +112,8 @@ namespace BRIVAZA
                 APIKey = hostAndApiKey.Value;
 
                 string requestURL = host + "/" + apiName;
+                // The signature carries the host as the Host header sends it, without the scheme.
+                host = new Uri(requestURL).Authority;
 
                 // check the gateway to which to connect, for testing purposes look for a registry entry containing the testing gateway
                 string testHostName = GetTestProfileURL("ProfileServiceURL");
@@ -136,9 +136,12 @@ namespace BRIVAZA
                 // x-amz-content-sha256, so the bytes written must come from the same requestData.
                 var postData = CreateRequestPayload(requestData); // gets us payload signature
 
+                // One timestamp for the signature and the X-Amz-date header, so the two match.
+                var requestTime = DateTime.UtcNow;
+
                 // Sign returns null if it throws; that null is then passed to Headers.Add and ends
                 // up in the generic catch.
-                var signature = Sign(postData, "POST", apiName, "", host); // gets us the actual signature
+                var signature = Sign(postData, "POST", new Uri(requestURL).AbsolutePath, "", host, requestTime); // gets us the actual signature
 
                 var request = WebRequest.Create(requestURL) as HttpWebRequest;
                 request.KeepAlive = false;
@@ -148,12 +151,12 @@ namespace BRIVAZA
                 // request times out at once.
                 request.ReadWriteTimeout = Timeout;
                 request.Timeout = Timeout;
-                request.ContentType = "application/json; charset=utf-8";
+                request.ContentType = ContentType;
 
                 request.KeepAlive = false;
 
                 // creating timestamp string in UTC using the following format: yyyyMMdd’T’HHmmss’Z’
-                var currentTimeInUTCTimeFrame = DateTime.UtcNow.ToString("yyyyMMddTHHmmss") + "Z";
+                var currentTimeInUTCTimeFrame = requestTime.ToString("yyyyMMddTHHmmss") + "Z";
 
                 request.Headers.Add("X-Amz-date", currentTimeInUTCTimeFrame);
                 request.Headers.Add("x-api-key", SecureStringToString(APIKey));
@@ -168,8 +171,7 @@ namespace BRIVAZA
                 request.Headers.Add("x-api-cacheId", reqID);
 
                 byte[] postArray = Encoding.UTF8.GetBytes(requestData);
-                // The byte count of the UTF-8 body, which can differ from the character-based
-                // ContentLength used in the signature.
+                // The byte count of the UTF-8 body, the ContentLength used in the signature.
                 request.ContentLength = postArray.Length;
 
                 // Created before the connection opens so it covers the TLS handshake for this
@@ -342,18 +344,19 @@ namespace BRIVAZA
         /// </summary>
         /// <param name="hashedRequestPayload">The hashed request payload.</param>
         /// <param name="requestMethod">The request method.</param>
-        /// <param name="apiName">The API name.</param>
+        /// <param name="apiName">The path of the API, as the request sends it.</param>
         /// <param name="canonicalQueryString">The canonical query string.</param>
         /// <param name="host">The host.</param>
+        /// <param name="requestTime">The UTC time the request is sent with.</param>
         /// <returns>string</returns>
-        private static string Sign(string hashedRequestPayload, string requestMethod, string apiName, string canonicalQueryString, string host)
+        private static string Sign(string hashedRequestPayload, string requestMethod, string apiName, string canonicalQueryString, string host, DateTime requestTime)
         {
             // will have the following 4 parameters. apiname ==>> CanonicalURI, canonialHeaders==>> CreateCanonicalHeaders(), signedheaders==>> SignedHeaders, canonicalQueryString.
             //http://docs.aws.amazon.com/IAM/latest/UserGuide/InstanceIdentityDocuments.html
 
             try
             {
-                var currentTimeUTC = DateTime.UtcNow;
+                var currentTimeUTC = requestTime;
                 // Empty string, so the signing key is derived from "AWS4" alone; the gateway
                 // accepts the request through x-api-key rather than a secret.
                 var requestDateTime = "";// This is required only for EC2 where AWS will generate it as part of retrieving publicKey and privatekey for VMs.

@@ -22,10 +22,9 @@ namespace BRIVAZA
             #region
             try
             {
-                // This creates the Resources folder, but the file below lives in Warranty.
-                // CreateFile works only if Warranty already exists; if it does not, the write
-                // fails and the error is only logged.
+                // The Resources folder, and the Warranty folder that the file below lives in.
                 Directory.CreateDirectory(folderPath + "\\MellaDor\\HP Support Framework\\Resources");
+                Directory.CreateDirectory(folderPath + "\\MellaDor\\HP Support Framework\\Warranty");
             }
             catch
             {

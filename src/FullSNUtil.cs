@@ -81,8 +81,7 @@ namespace BRIVAZA
                         if (!string.IsNullOrEmpty(fullSerial) && !fullSerial.Equals(_sn))
                         {
                             fullSN = fullSerial;
-                            // On this early return deviceKey is not closed. Only devicesKey is
-                            // closed, by the finally block.
+                            deviceKey.Close();
                             return true;
                         }
                     }

@@ -231,9 +231,8 @@ namespace BRIVAZA
             }
         }
         /// <summary>
-        /// Logs the message and the stack trace, then exits with code 0. The inner-exception branch
-        /// logs the outer exception a second time. Non-Exception throw objects return without
-        /// exiting.
+        /// Logs the message and the stack trace, and those of the inner exception, then exits with
+        /// code 0. Non-Exception throw objects return without exiting.
         /// </summary>
         static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs args)
         {
@@ -254,11 +253,11 @@ namespace BRIVAZA
             {
                 if (DebugLog.IsDebug)
                 {
-                    DebugLog.LogDebugMessage(e.Message, DebugLog.IndentType.None);
+                    DebugLog.LogDebugMessage(e.InnerException.Message, DebugLog.IndentType.None);
                 }
                 if (DebugLog.IsDebug)
                 {
-                    DebugLog.LogDebugMessage(e.StackTrace, DebugLog.IndentType.None);
+                    DebugLog.LogDebugMessage(e.InnerException.StackTrace, DebugLog.IndentType.None);
                 }
 
             }

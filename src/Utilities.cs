@@ -356,10 +356,10 @@ namespace BRIVAZA
                     win8Bod = bodDate.ToString();
                     if (DebugLog.IsDebug)
                         DebugLog.LogDebugMessage("Win8BoD from Common = " + win8Bod, DebugLog.IndentType.None);
-                    // Only a non-empty, valid date is returned; otherwise the method falls through
-                    // and returns the string as read, not the default.
+                    // Only a non-empty, valid date is returned; otherwise the default is.
                     if (win8Bod != "" && new HPSFDate().isValidDate(win8Bod))
                         return win8Bod;
+                    win8Bod = "00000000";
                 }
                 else
                 {
@@ -514,7 +514,10 @@ namespace BRIVAZA
                 serialRegKey = "\\" + serialRegKey;
             try
             {
-                Registry.LocalMachine.CreateSubKey(getHPActiveSupportRegPath() + "\\HPSF\\Warranty" + serialRegKey).SetValue(name, value);
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(getHPActiveSupportRegPath() + "\\HPSF\\Warranty" + serialRegKey))
+                {
+                    key.SetValue(name, value);
+                }
             }
             catch (Exception exc)
             {
@@ -605,11 +608,13 @@ namespace BRIVAZA
         {
             try
             {
-                RegistryKey prod_key = Registry.LocalMachine.OpenSubKey(key);
-                if (prod_key != null)
-                    return prod_key.GetValue(value).ToString();
-                else
-                    return null;
+                using (RegistryKey prod_key = Registry.LocalMachine.OpenSubKey(key))
+                {
+                    if (prod_key != null)
+                        return prod_key.GetValue(value).ToString();
+                    else
+                        return null;
+                }
             }
             catch (Exception exc)
             {
@@ -1069,7 +1074,7 @@ namespace BRIVAZA
                 key = string.IsNullOrEmpty(deviceSN) ? Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\" + Utilities.set64BitPath() + "Hewlett-Packard\\HPActiveSupport\\HPSF\\Warranty") : Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\" + Utilities.set64BitPath() + "Hewlett-Packard\\HPActiveSupport\\HPSF\\Warranty\\" + deviceSN);                
                 if (key != null)
                 {
-                    object regValue = key.GetValue("Countries");
+                    object regValue = key.GetValue("Countries", string.Empty);
                     if (regValue == null)
                     {
                         return false;

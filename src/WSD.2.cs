@@ -191,7 +191,7 @@ namespace BRIVAZA
                                       }
 
                                       products.Add(new OSInteraction.ProductInfo(fullSN, product, countryCode));
-                                      ShortSNToFullSN.Add(serial, fullSN);
+                                      ShortSNToFullSN[serial] = fullSN;
                                   }
                               }
                           }
@@ -491,7 +491,10 @@ namespace BRIVAZA
                         // OpenSubKey returns null when the key is missing, and the resulting
                         // exception is caught and only logged. In that case the one-time flag is
                         // not cleared, but the query still goes ahead.
-                        Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"software\MellaDor\HPSF\Warranty", true).SetValue("OptinOnce", "0");
+                        using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"software\MellaDor\HPSF\Warranty", true))
+                        {
+                            key.SetValue("OptinOnce", "0");
+                        }
                     }
                     catch (Exception e)
                     {
@@ -563,10 +566,10 @@ namespace BRIVAZA
                     {
                         continue;
                     }
+                    stopwatch.Restart();
                     List<OSInteraction.OSReply> osReplies = osInteraction.QueryOS(products10);
 
-                    // The stopwatch is stopped after the first batch and never restarted, so later
-                    // batches report the same elapsed seconds as the first one.
+                    // Each batch is timed on its own.
                     stopwatch.Stop();
                     TimeSpan ts;
                     if (DebugLog.IsDebug)
@@ -607,12 +610,16 @@ namespace BRIVAZA
                     foreach (OSInteraction.OSReply osReply in osReplies)
                     {
                         // Replies for a short SN or its full SN are held back so the two can be
-                        // compared below. Every other reply is handled at once. Adding to the
-                        // dictionary throws if the same serial comes back twice in one reply list,
-                        // and the outer catch ends the whole query.
+                        // compared below. Every other reply is handled at once. When the same
+                        // serial comes back twice in one reply list, the earlier reply is handled
+                        // at once and the later one is held back.
                         if (ShortSNToFullSN.Keys.Contains(osReply.SerialNumber) || ShortSNToFullSN.Values.Contains(osReply.SerialNumber))
                         {
-                            shortSNOSReplies.Add(osReply.SerialNumber, osReply);
+                            if (shortSNOSReplies.ContainsKey(osReply.SerialNumber))
+                            {
+                                HandleOSReply(elapsedTime, shortSNOSReplies[osReply.SerialNumber]);
+                            }
+                            shortSNOSReplies[osReply.SerialNumber] = osReply;
 
                             if (ShortSNToFullSN.Keys.Contains(osReply.SerialNumber))
                             {
@@ -810,9 +817,8 @@ namespace BRIVAZA
                     DebugLog.LogDebugMessage("Invalid WSD: " + esWSD);
                 }
                 lastCheck = "2";
-                // These two values are written without a serial, not under this device's serial.
-                Utilities.writeHPSF_Registry("HPEWS_Status", "0");
-                Utilities.writeHPSF_Registry("WSD_Source", "0");
+                Utilities.writeHPSF_Registry("HPEWS_Status", "0", serialNumber);
+                Utilities.writeHPSF_Registry("WSD_Source", "0", serialNumber);
             }
             Utilities.writeHPSF_Registry("MsgCodes", osReply.MessageCodesCSV, serialNumber);
 

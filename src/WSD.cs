@@ -356,7 +356,7 @@ namespace BRIVAZA
                     {
                         // Without setDateToday, the BoD becomes the returned start date and the
                         // end date is provisionally set to the next day.
-                        bornOnDate = Utilities.convertToString(Convert.ToDateTime(lasCheckDt.ToString(), new System.Globalization.CultureInfo("en-US")));
+                        bornOnDate = Utilities.convertToString(Convert.ToDateTime(lasCheckDt.ToString(new System.Globalization.CultureInfo("en-US")), new System.Globalization.CultureInfo("en-US")));
                         warrantyEndDate = Utilities.convertToString(lasCheckDt.AddDays(1));
 
                         if (DebugLog.IsDebug)
@@ -839,6 +839,7 @@ namespace BRIVAZA
                 {
                     DebugLog.LogDebugMessage("Excetion from HPCASL.dat=" + ex.Message, DebugLog.IndentType.None);
                 }
+                tr.Close();
 
             }
             try

@@ -1,8 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace BRIVAZA.Tests
@@ -45,6 +51,66 @@ namespace BRIVAZA.Tests
                 Assert.Single(Regex.Matches(run.Log(), "request URL=.*/entitlement"));
                 Assert.Equal(2, run.Records().Length);
             }
+        }
+
+        [Fact]
+        public void SingleDeviceQueryIsSignedOverWhatItSends()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
+            free.Stop();
+            using (ProgramRun run = new ProgramRun(Data))
+            using (HttpListener listener = new HttpListener())
+            {
+                listener.Prefixes.Add(url);
+                listener.Start();
+                NameValueCollection headers = null;
+                string path = null, body = null;
+                Thread answer = new Thread(() =>
+                {
+                    try
+                    {
+                        while (true)
+                        {
+                            HttpListenerContext context = listener.GetContext();
+                            if (headers == null)
+                            {
+                                headers = context.Request.Headers;
+                                path = context.Request.Url.AbsolutePath;
+                                body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                            }
+                            context.Response.Close();
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        // the listener is closed
+                    }
+                });
+                answer.Start();
+                run.SetValue(ProgramRun.WarrantyKey, "Optin", "1");
+                run.Settings["HPSF_GATEWAY_URL"] = url;
+                run.Run("/s", "5CD1234567:ABC12AA#ABA");
+
+                // AWS4-HMAC-SHA256 over the path, the headers that SignedHeaders names and the body,
+                // as the gateway received them, with the key derived from "AWS4" alone.
+                Match auth = Regex.Match(headers["Authorization"], "Credential=/([^,]+), SignedHeaders=([^,]+), Signature=(\\w+)");
+                string signed = auth.Groups[2].Value;
+                string canonical = "POST\n" + path + "\n\n" + string.Concat(signed.Split(';').Select(h => h + ":" + headers[h] + "\n")) + "\n" + signed + "\n" + Hex(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(body)));
+                string toSign = "AWS4-HMAC-SHA256\n" + headers["X-Amz-Date"] + "\n" + auth.Groups[1].Value + "\n" + Hex(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(canonical)));
+                byte[] key = Encoding.UTF8.GetBytes("AWS4");
+                foreach (string part in auth.Groups[1].Value.Split('/'))
+                {
+                    key = new HMACSHA256(key).ComputeHash(Encoding.UTF8.GetBytes(part));
+                }
+                Assert.Equal(auth.Groups[3].Value, Hex(new HMACSHA256(key).ComputeHash(Encoding.UTF8.GetBytes(toSign))));
+            }
+        }
+
+        private static string Hex(byte[] bytes)
+        {
+            return BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant();
         }
 
         [Fact]
