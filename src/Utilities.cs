@@ -1074,15 +1074,9 @@ namespace BRIVAZA
                 key = string.IsNullOrEmpty(deviceSN) ? Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\" + Utilities.set64BitPath() + "Hewlett-Packard\\HPActiveSupport\\HPSF\\Warranty") : Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\" + Utilities.set64BitPath() + "Hewlett-Packard\\HPActiveSupport\\HPSF\\Warranty\\" + deviceSN);                
                 if (key != null)
                 {
-                    object regValue = key.GetValue("Countries", string.Empty);
-                    if (regValue == null)
-                    {
-                        return false;
-                    }
-
-                    string regValueString = regValue.ToString();
+                    string regValueString = key.GetValue("Countries", string.Empty).ToString();
                     // Only the first two characters of Countries are used as the country code; a
-                    // shorter value falls through to the base-key retry.
+                    // missing or shorter value falls through to the base-key retry.
                     if (regValueString.Length >= 2)
                     {
                         countryCode = regValueString.Substring(0, 2);
