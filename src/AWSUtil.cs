@@ -356,14 +356,13 @@ namespace BRIVAZA
 
             try
             {
-                var currentTimeUTC = requestTime;
                 // Empty string, so the signing key is derived from "AWS4" alone; the gateway
                 // accepts the request through x-api-key rather than a secret.
-                var requestDateTime = "";// This is required only for EC2 where AWS will generate it as part of retrieving publicKey and privatekey for VMs.
-                var dateStamp = currentTimeUTC.ToString("yyyyMMdd");
+                var secretKey = "";// This is required only for EC2 where AWS will generate it as part of retrieving publicKey and privatekey for VMs.
+                var dateStamp = requestTime.ToString("yyyyMMdd");
 
                 // creating timestamp string in UTC using the following format: yyyyMMdd’T’HHmmss’Z’
-                var currentTimeInUTCTimeFrame = currentTimeUTC.ToString("yyyyMMddTHHmmss") + "Z";
+                var currentTimeInUTCTimeFrame = requestTime.ToString("yyyyMMddTHHmmss") + "Z";
 
                 // Example: 20240105/us-west-2/apigateway/aws4_request.
                 var scope = string.Format("{0}/{1}/{2}/aws4_request", dateStamp, RegionName, ServiceName);
@@ -395,21 +394,21 @@ namespace BRIVAZA
 
                 // The canonical query string is always "" from WebPost, so that line of the
                 // request is empty.
-                var canonicalRequest1 = requestMethod + "\n" + apiName + "\n" + canonicalQueryString + "\n" + canonicalAwsHeaders + "\n" + SignedHeaders + "\n" + hashedRequestPayload;
+                var canonicalRequest = requestMethod + "\n" + apiName + "\n" + canonicalQueryString + "\n" + canonicalAwsHeaders + "\n" + SignedHeaders + "\n" + hashedRequestPayload;
 
-                var canonicalRequest = HexEncode(Hash(ToBytes(canonicalRequest1)));
+                var hashedCanonicalRequest = HexEncode(Hash(ToBytes(canonicalRequest)));
 
                 #endregion
 
-                #region StringAbleToSign
+                #region String To Sign
 
-                var stringToSign = Algorithm + "\n" + currentTimeInUTCTimeFrame + "\n" + scope + "\n" + canonicalRequest;
+                var stringToSign = Algorithm + "\n" + currentTimeInUTCTimeFrame + "\n" + scope + "\n" + hashedCanonicalRequest;
 
                 #endregion
 
                 #region Key into signature
 
-                var signingKey = GetSignatureKey(requestDateTime, dateStamp, RegionName, ServiceName);
+                var signingKey = GetSignatureKey(secretKey, dateStamp, RegionName, ServiceName);
 
                 #endregion
 
