@@ -15,7 +15,7 @@ namespace BRIVAZA
         }
 
         /// <summary>
-        /// Enum ESErrorType. Store the error type of Expert Service result
+        /// Enum ESErrorType. Store the error type of Entitlement Service result
         /// </summary>
         public enum ESErrorType
         {
@@ -99,10 +99,10 @@ namespace BRIVAZA
             get
             {
                 // Whitespace-only codes count as no error.
-                string combingMessages = MsgCodes.Trim();
+                string combinedMessages = MsgCodes.Trim();
 
                 // have none error
-                if (string.IsNullOrEmpty(combingMessages))
+                if (string.IsNullOrEmpty(combinedMessages))
                 {
                     return ESErrorType.Success;
                 }
@@ -185,11 +185,11 @@ namespace BRIVAZA
                 #endregion
 
                 // check if contain a Severe error code
-                string[] combingMessageParts = combingMessages.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] combinedMessageParts = combinedMessages.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 // Parts are checked in order, and each part is tested against the severe list
                 // before the recheck list; so "500,200" returns Recheck because the first part
                 // decides, while a single part in both lists would return Severe.
-                foreach (string messagePart in combingMessageParts)
+                foreach (string messagePart in combinedMessageParts)
                 {
                     foreach (int messageCode in esSevereMessageCodeList)
                     {
@@ -224,8 +224,7 @@ namespace BRIVAZA
             int number;
             // True when the text parses as a 32-bit integer; leading or trailing whitespace and a
             // sign are allowed by the default number style.
-            bool result = Int32.TryParse(input, out number);
-            return result;
+            return Int32.TryParse(input, out number);
         }
 
         /// <summary>
