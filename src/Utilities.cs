@@ -64,8 +64,7 @@ namespace BRIVAZA
                 }
                 foreach (var obj2 in wmiCall("root\\cimv2", "Select * from Win32_BIOS"))
                 {
-                    ManagementObject managementObject = (ManagementObject)obj2;
-                    PCSerialNumber = (managementObject["SerialNumber"])?.ToString();
+                    PCSerialNumber = (obj2["SerialNumber"])?.ToString();
                     if (DebugLog.IsDebug)
                         DebugLog.LogDebugMessage("serial: " + PCSerialNumber, DebugLog.IndentType.None);
                 }
@@ -146,9 +145,9 @@ namespace BRIVAZA
                     Assembly DLL = System.Reflection.Assembly.LoadFrom(caslPath);
                     Type caslType = DLL.GetType("hputilsLib.CaslCommandClass", false);
                     object CASL = Activator.CreateInstance(caslType);
-                    MethodInfo MethGet = caslType.GetMethod("Set");
-                    object[] getParam = { "Diags.Warranty", setDate };
-                    MethGet.Invoke(CASL, getParam);
+                    MethodInfo MethSet = caslType.GetMethod("Set");
+                    object[] setParam = { "Diags.Warranty", setDate };
+                    MethSet.Invoke(CASL, setParam);
                 }
             }
             catch (Exception exc)
@@ -543,7 +542,7 @@ namespace BRIVAZA
         {
             // True only when a service instance could be created; any failure inside DynamicInvoke
             // decides this.
-            return (ServiceInstance == null) ? false : true;
+            return ServiceInstance != null;
         }
 
         public static object ServiceInstance
@@ -565,20 +564,20 @@ namespace BRIVAZA
             }
         }
 
-        public static void writeKeyASL(string value, string text, string serialRegKey)
+        public static void writeKeyASL(string name, string value, string serialRegKey)
         {
             try
             {
                 // A null value is stored as an empty string so the service never receives null.
-                if (text == null)
-                    text = string.Empty;
+                if (value == null)
+                    value = string.Empty;
                 if (!string.IsNullOrEmpty(serialRegKey))
                 {
                     if (isHPSA6)
                     {
                         try
                         {
-                            Registry.LocalMachine.CreateSubKey(getHPActiveSupportRegPath() + "\\HPSF\\Warranty\\" + serialRegKey).SetValue(value, text);
+                            Registry.LocalMachine.CreateSubKey(getHPActiveSupportRegPath() + "\\HPSF\\Warranty\\" + serialRegKey).SetValue(name, value);
                         }
                         catch (Exception exc)
                         {
@@ -588,14 +587,14 @@ namespace BRIVAZA
                     }
                     else if (isHPSA7)
                         DynamicInvoke.Invoke(HPSupportFrameworkServiceManagerDll, 
-                            ServiceInterfaceClass, "saveWarrantyKey", new object[] { value, text, serialRegKey }, null, true, true);
+                            ServiceInterfaceClass, "saveWarrantyKey", new object[] { name, value, serialRegKey }, null, true, true);
                     else
                         DynamicInvoke.Invoke(HPSupportFrameworkServiceManagerDll, 
-                            ServiceInterfaceClass, "saveWarrantyKeyToChild", new object[] { value, text, serialRegKey }, ServiceInstance);
+                            ServiceInterfaceClass, "saveWarrantyKeyToChild", new object[] { name, value, serialRegKey }, ServiceInstance);
                 }
                 else
                     DynamicInvoke.Invoke(HPSupportFrameworkServiceManagerDll,
-                                                ServiceInterfaceClass, "saveWarrantyKey", new object[] { value, text }, ServiceInstance);
+                                                ServiceInterfaceClass, "saveWarrantyKey", new object[] { name, value }, ServiceInstance);
             }
             catch(Exception exc)
             { 
@@ -781,7 +780,6 @@ namespace BRIVAZA
 
             try
             {
-                DateTimeFormatInfo norDate = new CultureInfo("en-US").DateTimeFormat;
                 RegistryKey key = string.IsNullOrEmpty(deviceSN) ? Registry.LocalMachine.OpenSubKey("SOFTWARE\\" + Utilities.set64BitPath() + "Hewlett-Packard\\HPActiveSupport\\HPSF\\Warranty") : Registry.LocalMachine.OpenSubKey("SOFTWARE\\" + Utilities.set64BitPath() + "Hewlett-Packard\\HPActiveSupport\\HPSF\\Warranty\\" + deviceSN);
                 if (key != null)
                 {
