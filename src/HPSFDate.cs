@@ -29,14 +29,14 @@ namespace BRIVAZA
         #region Constructors
 
         /// <summary>
-        /// Creates a new SP_Date
+        /// Creates a new HPSFDate
         /// </summary>
         public HPSFDate()
         {
         }
 
         /// <summary>
-        /// Creates new SP_Date with a date
+        /// Creates new HPSFDate with a date
         /// </summary>
         /// <param name="date"></param>
         public HPSFDate(DateTime date)
@@ -46,7 +46,7 @@ namespace BRIVAZA
         }
 
         /// <summary>
-        /// Creates new SP_Date with a file location
+        /// Creates new HPSFDate with a file location
         /// </summary>
         /// <param name="path"></param>
         public HPSFDate(String path)
@@ -55,7 +55,7 @@ namespace BRIVAZA
         }
 
         /// <summary>
-        /// Creates new SP_Date with is a registry entry
+        /// Creates new HPSFDate with is a registry entry
         /// </summary>
         /// <param name="isRegEntry"></param>
         public HPSFDate(bool isRegEntry)
@@ -103,7 +103,7 @@ namespace BRIVAZA
                 
                 if (ASLInstalled)
                 {
-                    writeDateASLInstalled();
+                    readDateASLInstalled();
                     return;
                 }
                 else
@@ -137,7 +137,7 @@ namespace BRIVAZA
             }
         }
 
-        private void writeDateASLInstalled()
+        private void readDateASLInstalled()
         {
             try
             {
@@ -151,7 +151,7 @@ namespace BRIVAZA
             {
                 if (DebugLog.IsDebug)
                 {
-                    DebugLog.LogDebugMessage("Exception in writeDateASLInstalled: " + e.Message);
+                    DebugLog.LogDebugMessage("Exception in readDateASLInstalled: " + e.Message);
                 }
             }
         }
@@ -296,7 +296,7 @@ namespace BRIVAZA
 
             foreach (var queryObj in collection)
             {
-                properties = ((ManagementObject)queryObj).Properties;
+                properties = queryObj.Properties;
                 Label = properties["Label"].Value == null ? null : properties["Label"].Value.ToString();
                 DriveLetter = properties["DriveLetter"].Value == null ? null : properties["DriveLetter"].Value.ToString() + "\\";
 
