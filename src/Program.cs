@@ -49,7 +49,7 @@ namespace BRIVAZA
                 // failure in this block is logged and startup goes on.
                 if (!Directory.Exists(path))
                 {
-                    Directory.CreateDirectory(path); ;
+                    Directory.CreateDirectory(path);
                 }
                 // Leftover data files from earlier runs are removed on every start, so each run
                 // rebuilds its state.
@@ -478,7 +478,7 @@ namespace BRIVAZA
                 string BoD = Utilities.isExternalSN ? "" : Utilities.GetWarrantyDateString(WarrantyCategory.BOD, null);
                 // This path is inside the Warranty folder, unlike the warLog.xml that Main
                 // deletes, which sits one level up.
-                string path2 = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\MellaDor\\HP Support Framework\\Warranty\\warLog.xml";
+                string warLogPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\MellaDor\\HP Support Framework\\Warranty\\warLog.xml";
                 XmlDocument xmlDoc = new XmlDocument();
                 // A null XmlResolver stops external entities or DTDs from being fetched while the
                 // log is loaded.
@@ -486,16 +486,16 @@ namespace BRIVAZA
 
                 // When the file is missing, only the declaration and an unclosed root are written.
                 // Close completes the empty Warranty element so that Load can read it.
-                if (!File.Exists(path2))
+                if (!File.Exists(warLogPath))
                 {
-                    XmlTextWriter textWriter = new XmlTextWriter(path2, System.Text.Encoding.UTF8);
+                    XmlTextWriter textWriter = new XmlTextWriter(warLogPath, System.Text.Encoding.UTF8);
                     textWriter.WriteProcessingInstruction("xml", "version='1.0' encoding='UTF-8'");
 
                     textWriter.WriteStartElement("Warranty"); // create a root element war
                     textWriter.Close();
                 }
 
-                xmlDoc.Load(path2);
+                xmlDoc.Load(warLogPath);
                 XmlNode root = xmlDoc.DocumentElement;
                 // Each call appends one War entry under the root. Entries are never removed here,
                 // so the file grows by one entry per call.
@@ -573,14 +573,14 @@ namespace BRIVAZA
                 elem.AppendChild(attrib7);
 
                 root.AppendChild(elem);
-                xmlDoc.Save(path2);
+                xmlDoc.Save(warLogPath);
 
                 // ensure time sync between getting timestamp and file creation
                 DateTime currTime = Convert.ToDateTime(DateTime.Now, new System.Globalization.CultureInfo("en-US"));
                 // This busy-waits, with no sleep, for up to about 5 seconds until the saved file
                 // is visible. Subtract(...).Seconds is the seconds component only, not the total
                 // seconds.
-                while (!File.Exists(path2))
+                while (!File.Exists(warLogPath))
                 {
                     if (Convert.ToDateTime(DateTime.Now, new System.Globalization.CultureInfo("en-US")).Subtract(currTime).Seconds > 5)
                         break;
