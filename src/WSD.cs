@@ -193,7 +193,6 @@ namespace BRIVAZA
             ** Calculate the start date and end date
             ***/
 
-            string serialnum = serialNumber;
             bool setDateToday = false;
 
             // set start date first
@@ -201,7 +200,7 @@ namespace BRIVAZA
             warrantyStartDate = Utilities.convertToString(lastCheckDate);
             // Steps forward from the BoD one day at a time, never past today, looking for a start
             // date. This loop is skipped when the serial fails Validation.IsValidSN.
-            while ((lastCheckDate <= DateTime.Today) && (Validation.IsValidSN(serialnum)))
+            while ((lastCheckDate <= DateTime.Today) && (Validation.IsValidSN(serialNumber)))
             {
                  
                 string outString = "";
@@ -209,7 +208,7 @@ namespace BRIVAZA
                 // After a 403 the remote lookup is skipped and the loop works only from the local
                 // readWSD value.
                 if (!Utilities.is403Error)
-                    returnString = Utilities.GetESWarranty(serialnum, productNumber, Utilities.convertToString(lastCheckDate) + " - " + Utilities.convertToString(lastCheckDate));
+                    returnString = Utilities.GetESWarranty(serialNumber, productNumber, Utilities.convertToString(lastCheckDate) + " - " + Utilities.convertToString(lastCheckDate));
 
                 // No answer, "10" or an empty reply falls back to readWSD. A null value or "exit"
                 // stops the search, and so does any date from today onward.
@@ -379,7 +378,7 @@ namespace BRIVAZA
 
             // If the loop stepped past today with a valid serial, the start date becomes today and
             // the WED is taken from GetWarrantyDateString.
-            if ((lastCheckDate > DateTime.Today) && (Validation.IsValidSN(serialnum))) // Start Date calculated is in the future, so set everthing to today
+            if ((lastCheckDate > DateTime.Today) && (Validation.IsValidSN(serialNumber))) // Start Date calculated is in the future, so set everthing to today
             {
                 warrantyStartDate = Utilities.convertToString(Convert.ToDateTime(DateTime.Now.Date, new System.Globalization.CultureInfo("en-US")));
                 bornOnDate = Utilities.convertToString(lastCheckDate);
@@ -402,7 +401,7 @@ namespace BRIVAZA
 
             // If the serial is invalid or the check reached today, writeLog is called directly.
             // Otherwise registry values are saved first, subject to the day count rule.
-            if ((!Validation.IsValidSN(serialnum)) || lastCheckDate >= DateTime.Today)
+            if ((!Validation.IsValidSN(serialNumber)) || lastCheckDate >= DateTime.Today)
             {
                 if (lastCheckDate == Convert.ToDateTime(DateTime.Today, new System.Globalization.CultureInfo("en-US")))
                     warrantyEndDate = Utilities.GetWarrantyDateString(WarrantyCategory.WED, null);
@@ -918,7 +917,7 @@ namespace BRIVAZA
                     }
                     else if (warrantyEndDate == null || warrantyEndDate == "10" || warrantyEndDate == "")
                     {
-                        int i = proposedSD(0);
+                        proposedSD(0);
                     }
                     else
                     {
